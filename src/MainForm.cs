@@ -331,7 +331,7 @@ internal sealed class MainForm : Form
 
             // Junto ao IP vem o message que vira o texto de status. Manutencao trava
             // o botao de jogar.
-            if (!string.IsNullOrWhiteSpace(remote.SiteUrl) && remote.IsMaintenance)
+            if (remote.IsMaintenance)
             {
                 SetStatus(string.IsNullOrWhiteSpace(remote.Message)
                     ? "Servidor em manutenção. Tente novamente mais tarde."
