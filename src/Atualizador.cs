@@ -84,7 +84,7 @@ internal sealed class Atualizador
                 ct);
 
             // O arquivo antigo so e trocado quando o novo chegou inteiro e confere.
-            string hash = Hash(parcial);
+            string hash = await Task.Run(() => Hash(parcial), ct);
             if (!IgualHash(hash, arquivo.Sha256))
             {
                 File.Delete(parcial);
