@@ -30,25 +30,25 @@ internal sealed class ThemedButton : Button
         g.SmoothingMode = SmoothingMode.AntiAlias;
         var r = new Rectangle(0, 0, Width - 1, Height - 1);
 
-        Color topo, base_, borda, texto;
+        Color topo, baixo, borda, texto;
         if (!Enabled)
         {
-            topo = Color.FromArgb(52, 52, 56); base_ = Color.FromArgb(38, 38, 42);
+            topo = Color.FromArgb(52, 52, 56); baixo = Color.FromArgb(38, 38, 42);
             borda = Color.FromArgb(70, 70, 74); texto = Color.FromArgb(120, 118, 112);
         }
         else if (Kind == ButtonKind.Primary)
         {
-            topo = _sobre ? Theme.Cream : Theme.GoldBright; base_ = Theme.Gold;
+            topo = _sobre ? Theme.Cream : Theme.GoldBright; baixo = Theme.Gold;
             borda = Theme.GoldBright; texto = Theme.Panel;
         }
         else
         {
-            topo = _sobre ? Theme.Navy : Color.FromArgb(34, 36, 46); base_ = Theme.Panel;
+            topo = _sobre ? Theme.Navy : Color.FromArgb(34, 36, 46); baixo = Theme.Panel;
             borda = _sobre ? Theme.GoldBright : Theme.Gold; texto = Theme.Cream;
         }
 
         using (var fundo = new SolidBrush(Theme.Panel)) g.FillRectangle(fundo, ClientRectangle);
-        using (var brush = new LinearGradientBrush(ClientRectangle, topo, base_, 90f)) g.FillRectangle(brush, r);
+        using (var brush = new LinearGradientBrush(ClientRectangle, topo, baixo, 90f)) g.FillRectangle(brush, r);
         using (var pen = new Pen(borda)) g.DrawRectangle(pen, r);
 
         TextRenderer.DrawText(g, Text, Font, ClientRectangle, texto,
