@@ -5,12 +5,6 @@ namespace TaldaRa.Launcher.Tests;
 
 public class AtualizadorTests
 {
-    private sealed class Relatorios : IProgress<ProgressoAtualizacao>
-    {
-        public List<ProgressoAtualizacao> Lista { get; } = [];
-        public void Report(ProgressoAtualizacao valor) { lock (Lista) Lista.Add(valor); }
-    }
-
     private static ArquivoManifesto Item(string caminho, string conteudo)
     {
         byte[] dados = Encoding.UTF8.GetBytes(conteudo);

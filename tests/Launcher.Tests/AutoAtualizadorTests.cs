@@ -4,11 +4,6 @@ namespace TaldaRa.Launcher.Tests;
 
 public class AutoAtualizadorTests
 {
-    private sealed class SemRelatorio : IProgress<ProgressoAtualizacao>
-    {
-        public void Report(ProgressoAtualizacao valor) { }
-    }
-
     [Fact]
     public async Task Versao_mais_nova_e_baixada_e_trocada_e_o_old_sai_na_proxima()
     {
@@ -19,7 +14,7 @@ public class AutoAtualizadorTests
         File.WriteAllText(exe, "launcher 1.0.0");
         var remote = new RemoteConfig { LauncherVersion = "1.0.1", LauncherUrl = servidor.Url + "Launcher.exe" };
 
-        Assert.True(await AutoAtualizador.TrocarSeHouverAsync(pasta.Caminho, remote, new SemRelatorio(), default));
+        Assert.True(await AutoAtualizador.TrocarSeHouverAsync(pasta.Caminho, remote, new Relatorios(), default));
 
         Assert.Equal("launcher 1.0.1", File.ReadAllText(exe));
         Assert.Equal("launcher 1.0.0", File.ReadAllText(exe + ".old"));
@@ -36,7 +31,7 @@ public class AutoAtualizadorTests
         using var servidor = new ServidorTeste();
         var remote = new RemoteConfig { LauncherVersion = versao, LauncherUrl = servidor.Url + "Launcher.exe" };
 
-        Assert.False(await AutoAtualizador.TrocarSeHouverAsync(pasta.Caminho, remote, new SemRelatorio(), default));
+        Assert.False(await AutoAtualizador.TrocarSeHouverAsync(pasta.Caminho, remote, new Relatorios(), default));
         Assert.Empty(servidor.Pedidos);
         Assert.Empty(Directory.GetFiles(pasta.Caminho));
     }

@@ -58,3 +58,10 @@ internal sealed class PastaTeste : IDisposable
 
     public void Dispose() => Directory.Delete(Caminho, true);
 }
+
+// Guarda cada relatorio de progresso, na hora, sem passar pela janela.
+internal sealed class Relatorios : IProgress<ProgressoAtualizacao>
+{
+    public List<ProgressoAtualizacao> Lista { get; } = [];
+    public void Report(ProgressoAtualizacao valor) { lock (Lista) Lista.Add(valor); }
+}
