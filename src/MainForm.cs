@@ -299,7 +299,8 @@ internal sealed class MainForm : Form
         // Nenhum arquivo ao lado do executavel: usa o fundo embutido no launcher.
         try
         {
-            using Stream? res = Assembly.GetExecutingAssembly()
+            // Sem using: o Image le do stream enquanto existir, entao o stream fica aberto.
+            Stream? res = Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("TaldaRa.Launcher.background.jpg");
             // Returns null when the resource is absent; OnPaintBackground then fills with a solid
             // color.
