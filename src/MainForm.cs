@@ -427,8 +427,7 @@ internal sealed class MainForm : Form
 
         try
         {
-            CancellationTokenSource cts = new CancellationTokenSource();
-            try
+            using (var cts = new CancellationTokenSource())
             {
                 // The check runs on the thread pool so the window stays responsive.
                 List<ArquivoManifesto> pendentes = await Task.Run(() => atualizador.Verificar(manifesto, estado, cts.Token));
@@ -448,10 +447,6 @@ internal sealed class MainForm : Form
                 _atualizacaoPendente = false;
                 _play.Text = "COMEÇAR O JOGO";
                 return true;
-            }
-            finally
-            {
-                cts?.Dispose();
             }
         }
         catch (Exception ex)
