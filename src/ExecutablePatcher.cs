@@ -31,11 +31,11 @@ internal static class ExecutablePatcher
 
         // Any old address shorter than the new one blocks the whole patch before a single byte
         // changes, so the file is never half patched.
-        string[] maiores = alvos.Where(a => a.Length < novo.Length).ToArray();
-        if (maiores.Length > 0)
+        string[] menores = alvos.Where(a => a.Length < novo.Length).ToArray();
+        if (menores.Length > 0)
             return new Resultado(false, 0,
                 $"o endereco '{novo}' ({novo.Length} caracteres) nao cabe no espaco de " +
-                $"'{maiores[0]}' ({maiores[0].Length}). O executavel nao foi alterado.");
+                $"'{menores[0]}' ({menores[0].Length}). O executavel nao foi alterado.");
 
         byte[] dados = File.ReadAllBytes(caminhoExe);
         int trocas = 0;
